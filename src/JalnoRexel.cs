@@ -114,16 +114,6 @@ namespace JalnoRex
         }
     }
 
-    public enum ZenrodorAnimState
-    {
-        Idle,
-        Walk,
-        Warning,
-        Charge,
-        Swing,
-        WalkAway,
-    }
-
     /// <summary>
     /// Holds per-instance animation state and expects TickVisual to be called repeatedly with the
     /// elapsed time. Nothing happens until BodyPivot and BatPivot are set.

@@ -21,14 +21,16 @@ namespace JalnoRex
     public enum ZenrodorAnimState : byte
     {
         /// <summary>
-        /// The underlying type is byte and values follow declaration order from 0 to 4, so
+        /// The underlying type is byte and values follow declaration order from 0 to 6, so
         /// reordering changes the number each state maps to.
         /// </summary>
         Roam,
         Warning,
         Charge,
         Swing,
-        WalkAway
+        WalkAway,
+        Idle,
+        Walk
     }
 
     [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
