@@ -6,7 +6,7 @@ using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
 
-public enum EnemyState { Spawn, Roam, Investigate, ChaseBegin, Chase, Stunned, Leave, Despawn }
+public enum EnemyState { Roam, Spawn, Investigate, ChaseBegin, Chase, Stunned, Leave, Despawn }
 
 public class GrabForce : ScriptableObject
 {

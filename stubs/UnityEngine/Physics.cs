@@ -50,7 +50,7 @@ namespace UnityEngine
         public PhysicsMaterial sharedMaterial;
         protected Collider() { All.Add(this); }
 
-        internal bool Live => this && enabled && gameObject.activeInHierarchy;
+        internal bool IsLive => this && enabled && gameObject.activeInHierarchy;
         internal Rigidbody Body => GetComponentInParent<Rigidbody>(true);
 
         /// <summary>The nearest entry of a ray into this shape, from outside it.</summary>
@@ -222,7 +222,7 @@ namespace UnityEngine
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
 
         private static IEnumerable<Collider> Query(int layerMask, QueryTriggerInteraction q)
-            => Collider.All.Where(c => c.Live && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
+            => Collider.All.Where(c => c.IsLive && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -274,7 +274,7 @@ namespace UnityEngine
         {
             foreach (var col in rb.GetComponentsInChildren<Collider>())
             {
-                if (!col.Live || col.isTrigger) continue;
+                if (!col.IsLive || col.isTrigger) continue;
                 if (col is SphereCollider s) yield return (col, s.WorldCenter, s.WorldRadius);
                 else if (col is CapsuleCollider cap)
                 {
@@ -310,7 +310,7 @@ namespace UnityEngine
                     rb.position += rb.linearVelocity * (dt / steps);
                     foreach (var other in Collider.All.ToArray())
                     {
-                        if (!other.Live || other.isTrigger || other.Body == rb) continue;
+                        if (!other.IsLive || other.isTrigger || other.Body == rb) continue;
                         foreach (var s in Spheres(rb).ToArray())
                         {
                             if (s.own.gameObject.layer == 8 && other.gameObject.layer == 8) continue;
