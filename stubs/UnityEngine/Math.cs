@@ -67,9 +67,7 @@ namespace UnityEngine
             => AxisAngle(Vector3.up, y) * AxisAngle(new Vector3(1f, 0f, 0f), x) * AxisAngle(Vector3.forward, z);
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static float Angle(Quaternion a, Quaternion b)
-            => (float)(Math.Acos(Math.Min(1.0, Math.Abs(Dot(a, b)))) * 2.0 * 180.0 / Math.PI);
+        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {

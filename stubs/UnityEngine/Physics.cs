@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public float bounciness, dynamicFriction = 0.6f, staticFriction = 0.6f;
         public PhysicsMaterialCombine bounceCombine, frictionCombine;
-        public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
 

@@ -59,8 +59,11 @@ namespace JalnoRex.Tests
                 var vanilla = GameHost.LoadEnemies();
                 var brain = Play.SpawnZenrodor(new Vector3(10f, 0f, 10f));
 
+                var spawned = director.enemiesSpawned.Single();
+                director.enemiesSpawned.Clear();
                 Assert.Same(vanilla, director.GetEnemy());
                 brain.enabled = false;
+                director.enemiesSpawned.Add(spawned);
                 Assert.Empty(ZenrodorBrain.ActiveMatts);
                 Assert.Same(vanilla, director.GetEnemy());
                 director.enemiesSpawned.Clear();
