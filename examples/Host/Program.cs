@@ -17,7 +17,7 @@ GameHost.LoadEnemies();
 Chainloader.Start(Directory.GetCurrentDirectory());
 Engine.Run(3f);
 
-GameHost.StartLevel(3);
+GameHost.StartLevel(4);
 for (int frame = 0; frame < seconds * 60f; frame++)
 {
     if (frame % 60 == 0 && frame / 60 < keys.Length) Input.Press(keys[frame / 60]);

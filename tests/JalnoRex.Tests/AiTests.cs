@@ -69,6 +69,47 @@ namespace JalnoRex.Tests
         }
 
         [Fact]
+        public void Charge_GivesUpAfterItsTimeoutOrFiveSecondsOutOfSight()
+        {
+            foreach (bool behindWall in new[] { false, true })
+            {
+                using (Play.Set(ZenrodorConfig.ChargeSpeed, 0.5f))
+                using (Play.Set(ZenrodorConfig.ChargeTimeout, behindWall ? 10f : 1f))
+                {
+                    Play.Level();
+                    var brain = Play.SpawnZenrodor(new Vector3(0f, 0f, -5f));
+                    Assert.True(Play.RunUntil(() => brain.Enemy.CurrentState == EnemyState.Chase, 4f));
+                    if (behindWall) GameHost.Box(LevelGenerator.Instance.gameObject, "Wall", new Vector3(0f, 2f, -8.5f), new Vector3(4f, 4f, 0.4f));
+                    int mark = _fx.Log.Length;
+                    Engine.Run(behindWall ? 4.9f : 0.9f);
+                    Assert.DoesNotContain("Charge gave up", Play.LogSince(_fx, mark));
+                    Engine.Run(0.2f);
+                    Assert.Contains(behindWall ? "losLost=5.0s" : "Charge gave up (t=1.0s", Play.LogSince(_fx, mark));
+                    Assert.Contains($"[Zenrodor:{brain.ViewID}] State: Charge -> WalkAway", Play.LogSince(_fx, mark));
+                }
+            }
+        }
+
+        [Fact]
+        public void HiddenPlayer_IsLeftAloneForFourSeconds()
+        {
+            using (Play.Set(ZenrodorConfig.WalkAwayDuration, 0.5f))
+            using (Play.Set(ZenrodorConfig.RoamSpeed, 0f))
+            {
+                Play.Level();
+                var brain = Play.SpawnZenrodor(new Vector3(0f, 0f, -5f));
+                Assert.True(Play.RunUntil(() => brain.Enemy.CurrentState == EnemyState.ChaseBegin, 2f));
+                var wall = GameHost.Box(LevelGenerator.Instance.gameObject, "Wall", new Vector3(0f, 2f, -8.5f), new Vector3(4f, 4f, 0.4f));
+                int mark = _fx.Log.Length;
+                Assert.True(Play.RunUntil(() => Play.LogSince(_fx, mark).Contains("hid in time"), 3.5f));
+                UnityEngine.Object.DestroyImmediate(wall.gameObject);
+                float hidAt = Time.time;
+                Assert.True(Play.RunUntil(() => brain.Enemy.CurrentState == EnemyState.ChaseBegin, 5f));
+                Assert.InRange(Time.time - hidAt, 3.9f, 4.3f);
+            }
+        }
+
+        [Fact]
         public void Vision_KeepsToRangeConeCoverAndWalls()
         {
             var player = Play.Level();

@@ -91,7 +91,10 @@ namespace JalnoRex.Tests
         public static string LogSince(GameFixture fx, int mark) => fx.Log.Substring(mark);
 
         public static T Field<T>(object target, string name)
-            => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic).GetValue(target);
+            => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        public static void SetStatic(Type type, string name, object value)
+            => type.GetField(name, BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, value);
 
         public static void Deliver(byte code, object content)
             => PhotonNetwork.NetworkingClient.OnEvent(new EventData { Code = code, CustomData = content });

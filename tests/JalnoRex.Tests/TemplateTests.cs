@@ -71,8 +71,8 @@ namespace JalnoRex.Tests
             Assert.Equal(7, mesh.vertices.Length);
             Assert.Equal(new[] { 0, 1, 2, 0, 2, 3, 4, 5, 6, 0, 2, 3 }, mesh.triangles);
             Assert.Equal(new Vector3(1f, 1f, 0f), mesh.vertices[5]);
-            Assert.Equal(Vector2.zero.x, mesh.uv[4].x);
-            Assert.Equal(new Vector2(1f, 1f).y, mesh.uv[2].y);
+            Assert.Equal(0f, mesh.uv[4].x);
+            Assert.Equal(1f, mesh.uv[2].y);
             Assert.All(mesh.normals, n => Assert.Equal(Vector3.forward, n));
             Assert.Equal(new Vector3(1f, 1f, 0f), mesh.bounds.size);
 
@@ -97,8 +97,8 @@ namespace JalnoRex.Tests
             Assert.Contains("Missing OBJ file", Play.LogSince(_fx, mark));
             Assert.Contains("ImageConversion.LoadImage failed", Play.LogSince(_fx, mark));
 
-            // The assets load once a process: start them over from a folder without them.
-            typeof(JalnoRexel).GetField("_loaded", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            // Assets and the clip load once a process: start them over from a folder without them.
+            Play.SetStatic(typeof(JalnoRexel), "_loaded", false);
             Assert.False(JalnoRexel.EnsureAssetsLoaded(empty));
             using (Play.Set(ZenrodorConfig.ZenrodorScale, 5f))
             {
@@ -110,13 +110,13 @@ namespace JalnoRex.Tests
                 Assert.Null(body.GetChild(0).GetComponent<Collider>());
             }
 
-            typeof(ModAudio).GetField("_loadingStarted", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            Play.SetStatic(typeof(ModAudio), "_loadingStarted", false);
             var clip = ModAudio.NiceShotClip;
             ModAudio.EnsureInitialized(new GameObject("Runner").AddComponent<LevelPoint>(), empty);
             Engine.Step(Play.Frame);
             Assert.Contains($"Audio file not found: {Path.Combine(empty, "nice_shot.ogg")}", Play.LogSince(_fx, mark));
             File.WriteAllText(Path.Combine(empty, "nice_shot.ogg"), "not a vorbis stream");
-            typeof(ModAudio).GetField("_loadingStarted", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).SetValue(null, false);
+            Play.SetStatic(typeof(ModAudio), "_loadingStarted", false);
             ModAudio.EnsureInitialized(new GameObject("Runner").AddComponent<LevelPoint>(), empty);
             Engine.Run(0.1f);
             Assert.Contains("DownloadHandlerAudioClip returned null", Play.LogSince(_fx, mark));
