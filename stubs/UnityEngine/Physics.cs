@@ -307,10 +307,12 @@ namespace UnityEngine
                 for (int i = 0; i < steps; i++)
                 {
                     rb.position += rb.linearVelocity * (dt / steps);
+                    var spheres = Spheres(rb).ToArray();
                     foreach (var other in Collider.All.ToArray())
                     {
                         if (!other.IsLive || other.isTrigger || other.Body == rb) continue;
-                        foreach (var s in Spheres(rb).ToArray())
+                        bool pushed = false;
+                        foreach (var s in spheres)
                         {
                             if (s.own.gameObject.layer == 8 && other.gameObject.layer == 8) continue;
                             if (!other.Penetration(s.c, s.r + 0.01f, out var n, out float depth)) continue;
@@ -319,6 +321,7 @@ namespace UnityEngine
                             if (depth <= 0f) continue;
                             Vector3 before = rb.linearVelocity;
                             rb.position += n * depth;
+                            pushed = true;
                             float vn = Vector3.Dot(before, n);
                             if (vn < 0f)
                             {
@@ -331,6 +334,7 @@ namespace UnityEngine
                                 collisions[other] = col = new Collision { collider = other, relativeVelocity = before };
                             col.contacts.Add(new ContactPoint { point = s.c - n * s.r, normal = n });
                         }
+                        if (pushed) spheres = Spheres(rb).ToArray();
                     }
                 }
                 foreach (var pair in collisions)
