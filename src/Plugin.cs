@@ -76,7 +76,6 @@ namespace JalnoRex
             ZenrodorNetwork.EnsureRegistered();
 
             // Treat a new LevelGenerator instance as a level change.
-            ZenrodorPinballManager.TickTimers(dt);
             var gen = LevelGenerator.Instance;
             // A value of -1 stands for no generator and is also the starting value of
             // _lastLevelId, so having no generator at startup triggers no reset, while the first
@@ -87,6 +86,7 @@ namespace JalnoRex
                 _lastLevelId = genId;
                 ZenrodorPinballManager.ResetOnLevelChange();
             }
+            ZenrodorPinballManager.TickTimers(dt);
 
             if (!ZenrodorEnemy.IsBuilt)
             {

@@ -199,8 +199,11 @@ namespace JalnoRex.Tests
             Assert.NotNull(collider.sharedMaterial);
             UnityEngine.Object.DontDestroyOnLoad(player.tumble.gameObject);
 
-            Play.Level();
+            var next = Play.Level();
             Assert.False(ZenrodorPinballManager.IsLocalPlayerProtected);
+            int health = next.playerHealth.health;
+            next.playerHealth.Hurt(25, false);
+            Assert.Equal(health - 25, next.playerHealth.health);
             Assert.Equal(0f, ZenrodorPinballManager.GraceTimer);
             Assert.True(collider.sharedMaterial == null);
             UnityEngine.Object.DestroyImmediate(collider.gameObject);
