@@ -22,7 +22,7 @@ namespace JalnoRex
         [HarmonyPrefix]
         static bool Prefix(string path, System.Type systemTypeInstance, ref Object __result)
         {
-            if (systemTypeInstance == typeof(GameObject) && path == "Enemies/Enemy - Zenrodor"
+            if (systemTypeInstance == typeof(GameObject) && path == ZenrodorEnemy.ResourcePath
                 && ZenrodorEnemy.TemplatePrefab != null)
             {
                 __result = ZenrodorEnemy.TemplatePrefab;

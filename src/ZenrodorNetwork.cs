@@ -290,7 +290,7 @@ namespace JalnoRex
                 enemy.Rigidbody.rb.AddForce(kickDir * kickForce, ForceMode.Impulse);
             }
 
-            SendPinballSfx(ZenrodorNetwork.SFX_SLAM, hitPos, Mathf.Clamp(0.8f + speed * 0.015f, 0.8f, 1.4f));
+            SendPinballSfx(SFX_SLAM, hitPos, Mathf.Clamp(0.8f + speed * 0.015f, 0.8f, 1.4f));
         }
 
         private static void HandleFriendlyFireHit(object[] data)

@@ -421,7 +421,7 @@ namespace JalnoRex
                 // At the maximum speed the pitch is 0.85 + 0.75 = 1.6 with ±0.06 of randomness,
                 // and the final value is clamped to 0.75–1.75.
                 float pitch = Mathf.Clamp(0.85f + outSpeed / maxB * 0.75f + Random.Range(-0.06f, 0.06f), 0.75f, 1.75f);
-                ZenrodorNetwork.SendPinballSfx(1, col.GetContact(0).point, pitch);
+                ZenrodorNetwork.SendPinballSfx(ZenrodorNetwork.SFX_RICOCHET, col.GetContact(0).point, pitch);
                 // Exceptions from the camera shake are swallowed so they can't abort the bounce
                 // handling.
                 try { SemiFunc.CameraShakeImpact(Mathf.Clamp(outSpeed * 0.18f, 1.5f, 6f), 0.12f); }
@@ -528,7 +528,7 @@ namespace JalnoRex
             else if (SemiFunc.IsMasterClientOrSingleplayer())
             {
                 enemy.Health.Hurt(damage, dmgDir);
-                ZenrodorNetwork.SendPinballSfx(2, hitPos, 1.0f);
+                ZenrodorNetwork.SendPinballSfx(ZenrodorNetwork.SFX_SLAM, hitPos, 1.0f);
             }
 
             try { SemiFunc.CameraShakeImpact(Mathf.Clamp(speed * 0.3f, 3f, 10f), 0.2f); }
