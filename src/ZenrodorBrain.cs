@@ -898,7 +898,7 @@ namespace JalnoRex
                     if (playerPick != null)
                     {
                         Vector3 playerTarget = GetPlayerCenter(playerPick);
-                        float bestAmbushDeltaSq = float.MaxValue;
+                        float bestAmbushDelta = float.MaxValue;
                         // Takes 28 random samples, so repeats are possible, and skips truck points
                         // and points within 3.5 m of the enemy. It keeps the point whose distance
                         // to the player is closest to 7 m; a point 5 m away (off by 2) beats one
@@ -909,12 +909,12 @@ namespace JalnoRex
                             if (lp == null || lp.Truck) continue;
                             Vector3 lpPos = lp.transform.position;
                             float dist = Vector3.Distance(lpPos, playerTarget);
-                            float flatDistFromMe = Vector3.Distance(lpPos, myPos);
-                            if (flatDistFromMe < 3.5f) continue;
-                            float deltaFromIdealSq = Mathf.Abs(dist - 7f);
-                            if (deltaFromIdealSq < bestAmbushDeltaSq)
+                            float distFromMe = Vector3.Distance(lpPos, myPos);
+                            if (distFromMe < 3.5f) continue;
+                            float deltaFromIdeal = Mathf.Abs(dist - 7f);
+                            if (deltaFromIdeal < bestAmbushDelta)
                             {
-                                bestAmbushDeltaSq = deltaFromIdealSq;
+                                bestAmbushDelta = deltaFromIdeal;
                                 chosen = lp;
                             }
                         }

@@ -136,9 +136,9 @@ namespace JalnoRex
                 enemyParent.enemyName = "Zenrodor";
 
             // Keep vanilla core, strip mesh renderers (we add our own baseball visuals).
-            var brain = enemyParent != null ? enemyParent.Enemy : clone.GetComponentInChildren<Enemy>(true);
-            var rb = brain != null ? brain.Rigidbody : clone.GetComponentInChildren<EnemyRigidbody>(true);
-            var health = brain != null ? brain.Health : clone.GetComponentInChildren<EnemyHealth>(true);
+            var enemy = enemyParent != null ? enemyParent.Enemy : clone.GetComponentInChildren<Enemy>(true);
+            var rb = enemy != null ? enemy.Rigidbody : clone.GetComponentInChildren<EnemyRigidbody>(true);
+            var health = enemy != null ? enemy.Health : clone.GetComponentInChildren<EnemyHealth>(true);
 
             // ---------- Physics: log vanilla values for diagnostics ----------
             if (rb != null)
@@ -158,8 +158,8 @@ namespace JalnoRex
             var animators = clone.GetComponentsInChildren<Animator>(true);
             foreach (var a in animators) a.enabled = false;
 
-            var animAnim = clone.GetComponentsInChildren<EnemyAnimalAnim>(true);
-            foreach (var a in animAnim) a.enabled = false;
+            var animalAnims = clone.GetComponentsInChildren<EnemyAnimalAnim>(true);
+            foreach (var a in animalAnims) a.enabled = false;
 
             // Colliders stay enabled. The floor height under the EnemyRigidbody
             // is measured from the lowest point of its solid colliders.
@@ -237,20 +237,20 @@ namespace JalnoRex
             }
 
             // Brain pairs with this rigidbody root.
-            var brainHost = brain != null ? brain.gameObject : clone;
+            var brainHost = enemy != null ? enemy.gameObject : clone;
             if (brainHost.GetComponent<ZenrodorBrain>() == null)
                 brainHost.AddComponent<ZenrodorBrain>();
 
             // Dedicated setup instance so we never touch vanilla shared ScriptableObject pools.
-            var zenrodor = Object.Instantiate(sourceSetup);
-            zenrodor.name = SetupName;
-            zenrodor.hideFlags = HideFlags.HideAndDontSave;
+            var setupCopy = Object.Instantiate(sourceSetup);
+            setupCopy.name = SetupName;
+            setupCopy.hideFlags = HideFlags.HideAndDontSave;
             var pr = new PrefabRef();
             pr.SetPrefab(clone, ResourcePath);
-            zenrodor.spawnObjects = new List<PrefabRef> { pr };
+            setupCopy.spawnObjects = new List<PrefabRef> { pr };
 
             TemplatePrefab = clone;
-            ZenrodorSetup = zenrodor;
+            ZenrodorSetup = setupCopy;
 
             Plugin.Log.LogInfo("[Zenrodor] built from vanilla '" + sourceSetup.name + "' -> resourcePath='" + ResourcePath + "'");
             return true;
