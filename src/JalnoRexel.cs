@@ -46,8 +46,7 @@ namespace JalnoRex
             _batMat  = ObjLoader.CreateTexturedMaterial(batTex,  "ZenrodorBatMat",  0.42f);
 
             // The result depends only on the meshes; a missing PNG does not make it false.
-            bool ok = _headMesh != null && _bodyMesh != null && _batMesh != null;
-            return ok;
+            return _headMesh != null && _bodyMesh != null && _batMesh != null;
         }
 
         // Attach baseball visuals under the given capsule root (EnemyRigidbody
@@ -78,7 +77,7 @@ namespace JalnoRex
             batPivot.transform.localPosition = RightHandGripLocal;
             // The starting rotation equals BatRestRot, so the first idle blend starts from the
             // rest pose.
-            batPivot.transform.localRotation = Quaternion.Euler(-18f, 0f, -22f);
+            batPivot.transform.localRotation = ZenrodorVisualController.BatRestRot;
             CreateMeshPart("ZenrodorBat", batPivot.transform, _batMesh, _batMat);
 
             var controller = visualRoot.AddComponent<ZenrodorVisualController>();
@@ -128,7 +127,7 @@ namespace JalnoRex
         private bool _swinging;
         private ZenrodorAnimState _state = ZenrodorAnimState.Idle;
 
-        private static readonly Quaternion BatRestRot = Quaternion.Euler(-18f, 0f, -22f);
+        internal static readonly Quaternion BatRestRot = Quaternion.Euler(-18f, 0f, -22f);
         private static readonly Quaternion BatWarningRot = Quaternion.Euler(-38f, -15f, -35f);
         private static readonly Quaternion BatChargeRot = Quaternion.Euler(-48f, -25f, -42f);
         private static readonly Quaternion BatWalkAwayRot = Quaternion.Euler(48f, 8f, -10f);

@@ -197,9 +197,9 @@ namespace JalnoRex
             // Clears the player and Ignore Raycast bits, so a layer with index n clears bit n; the
             // raycasts then never stop on the player's own colliders.
             if (_playerLayer >= 0)
-                _sightMask = (LayerMask)((int)_sightMask & ~(1 << _playerLayer));
+                _sightMask = _sightMask & ~(1 << _playerLayer);
             if (_ignoreRaycastLayer >= 0)
-                _sightMask = (LayerMask)((int)_sightMask & ~(1 << _ignoreRaycastLayer));
+                _sightMask = _sightMask & ~(1 << _ignoreRaycastLayer);
 
             // Turns off any EnemyAnimalAnim in the hierarchy, so that ZenrodorVisualController alone
             // drives the animation.
